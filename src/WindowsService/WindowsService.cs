@@ -106,6 +106,10 @@ namespace WindowsService {
         }
         private void kills()
         {
+            timerLic.Stop();
+            timeri.Stop();
+            timerT.Stop();
+            timer.Stop();
         }
         /// <summary>
         /// Существует, чтобы вызвать метод, когда службе отправлена настраиваемая команда.
