@@ -1,9 +1,13 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Xml.Serialization;
+using iTrassir.Class;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,26 +25,73 @@ namespace Tests
         public static readonly string Log = Path.Combine(Dir, "WindowsService.log");
         public readonly object Instance = Activator.CreateInstance(Service, true);
 
-        public ServiceHost(string backOffice, string password = "resto#test")
+        public ServiceHost(string backOffice, string login = "admin", string password = "resto#test")
         {
+            Service.GetField("Revision", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
             foreach (string name in new[] { "WindowsService.log", "Settings.xml", "iikoHost.xml" })
             {
                 File.Delete(Path.Combine(Dir, name));
             }
             if (backOffice != null)
             {
-                File.WriteAllText(Path.Combine(Dir, "iikoHost.xml"), "<iikohost><serviceHost>" + backOffice
-                    + "</serviceHost><login>admin</login><passw>" + password + "</passw></iikohost>");
+                WriteHost(backOffice, login, password);
             }
         }
 
+        public static void WriteHost(string backOffice, string login, string password)
+        {
+            File.WriteAllText(Path.Combine(Dir, "iikoHost.xml"), "<iikohost><serviceHost>" + backOffice
+                + "</serviceHost><login>" + login + "</login><passw>" + password + "</passw></iikohost>");
+        }
+
+        /// <summary>
+        /// A port that nothing listens on, below 32768 as the service's Convert.ToInt16 needs.
+        /// </summary>
         public static int FreePort()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            Random random = new Random();
+            while (true)
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, random.Next(10000, 32000));
+                try
+                {
+                    listener.Start();
+                    listener.Stop();
+                    return ((IPEndPoint)listener.LocalEndpoint).Port;
+                }
+                catch (SocketException)
+                {
+                }
+            }
+        }
+
+        public static void WriteSettings(params terminal_item[] terminals)
+        {
+            using (FileStream stream = File.Create(Path.Combine(Dir, "Settings.xml")))
+            {
+                new XmlSerializer(typeof(List<terminal_item>)).Serialize(stream, new List<terminal_item>(terminals));
+            }
+        }
+
+        /// <summary>
+        /// A field of the service, static or of this instance.
+        /// </summary>
+        public object Field(string name)
+        {
+            return Service.GetField(name, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Instance);
+        }
+
+        /// <summary>
+        /// The values of one property of each item of a list.
+        /// </summary>
+        public static List<string> Values(object list, string property)
+        {
+            List<string> values = new List<string>();
+            foreach (object item in (IEnumerable)list)
+            {
+                values.Add((string)item.GetType().GetProperty(property).GetValue(item));
+            }
+            return values;
         }
 
         public object Call(string method, params object[] args)
@@ -55,17 +106,18 @@ namespace Tests
         }
 
         /// <summary>
-        /// The log once it holds the text, within the seconds given; fails the test otherwise.
+        /// The log once it holds the text as many times as asked, within 20 seconds; fails the
+        /// test otherwise.
         /// </summary>
-        public static string WaitFor(string text, int seconds = 20)
+        public static string WaitFor(string text, int times = 1)
         {
             string log = "";
-            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+            for (DateTime end = DateTime.Now.AddSeconds(20); DateTime.Now < end; Thread.Sleep(100))
             {
                 log = File.Exists(Log) ? File.ReadAllText(Log) : "";
-                if (log.Contains(text)) { return log; }
+                if (log.Split(new[] { text }, StringSplitOptions.None).Length > times) { return log; }
             }
-            Assert.Fail("no \"" + text + "\" in the log:\n" + log);
+            Assert.Fail(times + " times \"" + text + "\" wanted in the log:\n" + log);
             return log;
         }
 

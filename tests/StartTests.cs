@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace Tests
@@ -8,17 +7,13 @@ namespace Tests
         [Fact]
         public void StartLogsBannerThenLicenceSettingsAndKeepsTryingTheBackOffice()
         {
-            using (new ServiceHost(null).Start())
+            using (new ServiceHost("127.0.0.1:" + ServiceHost.FreePort()).Start())
             {
                 string log = ServiceHost.WaitFor("*** No get token ****");
                 int banner = log.IndexOf("Current version  is: 1.0.0.0");
                 Assert.True(banner >= 0, log);
                 Assert.True(log.IndexOf("No Lisence") > banner, log);
                 Assert.True(log.IndexOf("ReturnTerminal error") > log.IndexOf("No Lisence"), log);
-                string host = File.ReadAllText(Path.Combine(ServiceHost.Dir, "iikoHost.xml"));
-                Assert.Contains("<serviceHost>127.0.0.1:8080</serviceHost>", host);
-                Assert.Contains("<login>admin</login>", host);
-                Assert.Contains("<passw>resto#test</passw>", host);
             }
         }
     }

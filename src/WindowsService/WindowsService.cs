@@ -1090,7 +1090,9 @@ namespace WindowsService {
                 WebResponse response = request.GetResponse();
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
-                return sr.ReadToEnd();
+                string responseText = sr.ReadToEnd();
+                response.Close();
+                return responseText;
             }
             catch (Exception ex)
             {
@@ -1132,6 +1134,7 @@ namespace WindowsService {
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
+                response.Close();
                 XElement _XmlTypeItemGroup = XElement.Parse(responseText);
 
                 int col = _XmlTypeItemGroup.Descendants().Select(p => p).Count();
@@ -1191,6 +1194,7 @@ namespace WindowsService {
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
+                response.Close();
                 XElement _XmlTypeItemGroup = XElement.Parse(responseText);
 
                 int col = _XmlTypeItemGroup.Descendants().Select(p => p).Count();
@@ -1254,6 +1258,7 @@ namespace WindowsService {
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
+                response.Close();
                 XElement _XmlTypeItemGroup = XElement.Parse(responseText);
 
                 int col = _XmlTypeItemGroup.Descendants().Select(p => p).Count();
@@ -1390,6 +1395,7 @@ namespace WindowsService {
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
+                response.Close();
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(groupsList));
                 TextReader textReader = new StringReader(responseText);
                 return (groupsList)xmlSerializer.Deserialize(textReader);
@@ -1419,6 +1425,7 @@ namespace WindowsService {
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
+                response.Close();
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(eventsList));
                 TextReader textReader = new StringReader(responseText);
                 eventsList list = (eventsList)xmlSerializer.Deserialize(textReader);
@@ -1456,6 +1463,7 @@ namespace WindowsService {
             Stream newStream = response.GetResponseStream();
             StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
             string responseText = sr.ReadToEnd();
+            response.Close();
             return responseText;
         }
         private void InsertXMLHost()
