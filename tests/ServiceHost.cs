@@ -2,10 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using iTrassir.Class;
 using Xunit;
@@ -79,6 +82,25 @@ namespace Tests
         public object Field(string name)
         {
             return Service.GetField(name, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Instance);
+        }
+
+        /// <summary>
+        /// Sets the service's lic: a test that sends begins behind the licence check, which the
+        /// stand-in refuses.
+        /// </summary>
+        public ServiceHost BehindLicence()
+        {
+            Service.GetField("lic", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Instance, true);
+            return this;
+        }
+
+        /// <summary>
+        /// The transactions that the log shows, in the order they were handled.
+        /// </summary>
+        public static List<XElement> Transactions(string log)
+        {
+            return Regex.Matches(log, @"xml Event = (<\?xml.*?</transaction>)", RegexOptions.Singleline).Cast<Match>()
+                .Select(m => XElement.Parse(m.Groups[1].Value)).ToList();
         }
 
         /// <summary>

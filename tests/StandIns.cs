@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Stubs;
+using Xunit;
 
 namespace Tests
 {
@@ -15,6 +18,7 @@ namespace Tests
         public const string BarTill = "5b1e6c1a-0001-4c1f-9a0e-7d3b2f000001";
         public const string HallTill = "5b1e6c1a-0002-4c1f-9a0e-7d3b2f000002";
         public const string Anna = "7c2f8d2b-0001-4e2a-8b1f-6e4c3a000001";
+        public const string Staff = "9d3a0e3c-0001-4f3b-9c2a-5f5d4b000001";
         public readonly string Data = Path.Combine(ServiceHost.Dir, "data.xml");
         public readonly int HttpPort = ServiceHost.FreePort();
         public readonly int TcpPort = ServiceHost.FreePort();
@@ -48,6 +52,23 @@ namespace Tests
                 new XElement("type", type), Enumerable.Range(0, attributes.Length / 2).Select(i =>
                     new XElement("attribute", new XElement("name", attributes[2 * i]), new XElement("value", attributes[2 * i + 1])))));
             data.Save(Data);
+        }
+
+        /// <summary>
+        /// The transactions that the video stand-in received, once there are as many as asked,
+        /// within 20 seconds; fails the test otherwise.
+        /// </summary>
+        public List<XElement> WaitForTransactions(int count)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(20); DateTime.Now < end; Thread.Sleep(100))
+            {
+                lock (Video.Received)
+                {
+                    if (Video.Received.Count >= count) { return Video.Received.Select(XElement.Parse).ToList(); }
+                }
+            }
+            Assert.Fail(count + " transactions wanted, " + Video.Received.Count + " received");
+            return null;
         }
 
         public void Dispose()

@@ -353,6 +353,7 @@ namespace WindowsService {
                         Revision = EventList.revision;
                         if (EventList.@event.Count > 0) Revision++;                        
                         timer.Start();
+                        timerT.Start();
                     }
                 }
                 else 
