@@ -30,7 +30,7 @@ namespace Tests
 
         public ServiceHost(string backOffice, string login = "admin", string password = "resto#test")
         {
-            Service.GetField("Revision", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
+            FieldOf("Revision").SetValue(null, 0);
             foreach (string name in new[] { "WindowsService.log", "Settings.xml", "iikoHost.xml" })
             {
                 File.Delete(Path.Combine(Dir, name));
@@ -76,12 +76,17 @@ namespace Tests
             }
         }
 
+        private static FieldInfo FieldOf(string name)
+        {
+            return Service.GetField(name, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic);
+        }
+
         /// <summary>
         /// A field of the service, static or of this instance.
         /// </summary>
         public object Field(string name)
         {
-            return Service.GetField(name, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Instance);
+            return FieldOf(name).GetValue(Instance);
         }
 
         /// <summary>
@@ -90,7 +95,7 @@ namespace Tests
         /// </summary>
         public ServiceHost BehindLicence()
         {
-            Service.GetField("lic", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Instance, true);
+            FieldOf("lic").SetValue(Instance, true);
             return this;
         }
 
