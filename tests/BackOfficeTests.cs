@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Xml.Serialization;
 using iTrassir.Class;
 using Xunit;
 
@@ -9,14 +8,6 @@ namespace Tests
 {
     public class BackOfficeTests
     {
-        private static List<terminal_item> ReadSettings()
-        {
-            using (FileStream stream = File.OpenRead(Path.Combine(ServiceHost.Dir, "Settings.xml")))
-            {
-                return (List<terminal_item>)new XmlSerializer(typeof(List<terminal_item>)).Deserialize(stream);
-            }
-        }
-
         [Fact]
         public void IikoHostXmlIsWrittenWithDefaultsThenItsHostLoginAndPasswordAreUsed()
         {
@@ -32,7 +23,7 @@ namespace Tests
                 ServiceHost.WriteHost(standIns.Host, "manager", "s3cret");
                 service.Start();
                 ServiceHost.WaitFor("Load record Group = 1");
-                Assert.Equal(2, ReadSettings().Count);
+                Assert.Equal(2, ServiceHost.ReadSettings().Count);
             }
         }
 
@@ -43,7 +34,7 @@ namespace Tests
             using (ServiceHost service = new ServiceHost(standIns.Host).Start())
             {
                 ServiceHost.WaitFor("Load record Group = 1");
-                List<terminal_item> terminals = ReadSettings();
+                List<terminal_item> terminals = ServiceHost.ReadSettings();
                 Assert.Equal(new[] { "Bar till", "Hall till" }, terminals.Select(t => t.name));
                 Assert.Equal(new[] { StandIns.BarTill, StandIns.HallTill }, terminals.Select(t => t.id));
                 Assert.All(terminals, t => Assert.True(t.fastfood && t.TServer == "" && t.TPort == ""));
@@ -61,7 +52,7 @@ namespace Tests
                 ServiceHost.WriteSettings(new terminal_item { id = StandIns.BarTill, name = "Bar", TServer = "127.0.0.1", TPort = "9100" });
                 service.Start();
                 Assert.Contains("Init Terminal", ServiceHost.WaitFor("Load record Group = 1"));
-                List<terminal_item> terminals = ReadSettings();
+                List<terminal_item> terminals = ServiceHost.ReadSettings();
                 Assert.Equal(new[] { StandIns.BarTill, StandIns.HallTill }, terminals.Select(t => t.id));
                 Assert.Equal(new[] { "9100", "" }, terminals.Select(t => t.TPort));
                 Assert.Equal(new[] { "Bar" }, ServiceHost.Values(service.Field("TerminalList"), "name"));

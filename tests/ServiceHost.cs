@@ -76,6 +76,14 @@ namespace Tests
             }
         }
 
+        public static List<terminal_item> ReadSettings()
+        {
+            using (FileStream stream = File.OpenRead(Path.Combine(Dir, "Settings.xml")))
+            {
+                return (List<terminal_item>)new XmlSerializer(typeof(List<terminal_item>)).Deserialize(stream);
+            }
+        }
+
         private static FieldInfo FieldOf(string name)
         {
             return Service.GetField(name, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic);
