@@ -50,6 +50,7 @@ namespace Tests
             using (ServiceHost service = new ServiceHost(standIns.Host))
             {
                 ServiceHost.WriteSettings(new terminal_item { id = StandIns.BarTill, name = "Bar", TServer = "127.0.0.1", TPort = "9100" });
+                File.AppendAllText(Path.Combine(ServiceHost.Dir, "Settings.xml"), "\n<!-- " + new string('.', 300) + " -->");
                 service.Start();
                 Assert.Contains("Init Terminal", ServiceHost.WaitFor("Load record Group = 1"));
                 List<terminal_item> terminals = ServiceHost.ReadSettings();

@@ -264,7 +264,7 @@ namespace WindowsService {
                         list = serializer.Deserialize(stream) as List<terminal_item>;
                     }
                 }
-                catch (Exception ex)
+                catch (FileNotFoundException ex)
                 { }
                 if (list == null) list = new List<terminal_item>();
                 terminal_item ti = new terminal_item();
@@ -277,7 +277,7 @@ namespace WindowsService {
                 
                 list.Add(ti);
                 XmlSerializer serializer1 = new XmlSerializer(typeof(List<terminal_item>));
-                using (FileStream stream = File.OpenWrite(location))
+                using (FileStream stream = File.Create(location))
                 {
                     serializer1.Serialize(stream, list);
                     stream.Close();
@@ -1490,7 +1490,7 @@ namespace WindowsService {
                 ti.login = "admin";
                 ti.passw = "resto#test";
                   XmlSerializer serializer1 = new XmlSerializer(typeof(iikohost));
-                  using (FileStream stream = File.OpenWrite(location))
+                  using (FileStream stream = File.Create(location))
                   {
                       serializer1.Serialize(stream, ti);
                       stream.Close();
