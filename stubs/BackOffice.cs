@@ -18,6 +18,10 @@ namespace Stubs
         private readonly string dataFile;
         private readonly HttpListener listener = new HttpListener();
         private readonly HashSet<string> tokens = new HashSet<string>();
+        /// <summary>
+        /// Milliseconds that the events page takes to answer, as on a busy back-office.
+        /// </summary>
+        public int EventsDelay;
 
         public BackOffice(string dataFile, int port)
         {
@@ -77,6 +81,7 @@ namespace Stubs
                 {
                     bool known;
                     lock (tokens) { known = tokens.Contains(key); }
+                    Thread.Sleep(path.EndsWith("metadata") ? 0 : EventsDelay);
                     body = !known ? null : path.EndsWith("metadata") ? data.Element("groupsList").ToString()
                         : Events(data, context.Request.QueryString["from_rev"]).ToString();
                 }

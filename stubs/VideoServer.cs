@@ -47,8 +47,8 @@ namespace Stubs
         }
 
         /// <summary>
-        /// The service sends one transaction a connection and never closes it: read up to the
-        /// transaction's end, print it, and close.
+        /// The service sends one transaction a connection: read up to the transaction's end,
+        /// print it, and close.
         /// </summary>
         private void Read(TcpClient client)
         {

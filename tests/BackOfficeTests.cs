@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using iTrassir.Class;
 using Xunit;
 
@@ -67,14 +68,21 @@ namespace Tests
         }
 
         [Fact]
-        public void LoginLoadsMetadataAndSkipsTheEventsAlreadyHeld()
+        public void LoginLoadsMetadataOnceItIsServedAndSkipsTheEventsAlreadyHeld()
         {
             using (StandIns standIns = new StandIns())
             using (ServiceHost service = new ServiceHost(standIns.Host))
             {
                 ServiceHost.WriteSettings(new terminal_item { id = StandIns.BarTill, name = "Bar till", TServer = "", TPort = "" });
                 standIns.Append("sessionOpened", "terminal", StandIns.BarTill, "user", StandIns.Anna);
+                XElement data = XElement.Load(standIns.Data);
+                XElement groups = data.Element("groupsList");
+                groups.Remove();
+                data.Save(standIns.Data);
                 service.Start();
+                ServiceHost.WaitFor("*** No server Connected ****");
+                data.Add(groups);
+                data.Save(standIns.Data);
                 Assert.Contains("Load record Group = 1", ServiceHost.WaitFor("InitEvent = 1"));
                 standIns.Append("pinAuthorization", "terminal", StandIns.BarTill, "user", StandIns.Anna);
                 Assert.DoesNotContain("pos_work_session_start", ServiceHost.WaitFor("pos_cashier_registration"));

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using iTrassir.Class;
@@ -57,19 +58,24 @@ namespace Tests
         }
 
         [Fact]
-        public void CashierEventsAreSentToTheTerminalsVideoServer()
+        public void CashierEventsAreSentOnceEachToTheTerminalsVideoServer()
         {
             using (StandIns standIns = new StandIns())
-            using (Start(standIns, Till(standIns, StandIns.BarTill, true)))
+            using (ServiceHost service = Start(standIns, Till(standIns, StandIns.BarTill, true)))
             {
+                standIns.BackOffice.EventsDelay = 1500;
                 foreach (string type in new[] { "sessionOpened", "pinAuthorization", "frontLogout", "xReportPrinted", "sessionClosed", "persSessionClosed" })
                 {
                     standIns.Append(type, "terminal", StandIns.BarTill, "user", StandIns.Anna, "session", "s-1");
                 }
-                List<XElement> sent = standIns.WaitForTransactions(6);
-                Assert.Equal(new[] { "pos_cashier_registration", "pos_exit_from_the_system", "pos_work_session_end", "pos_work_session_start", "pos_x_report", "pos_z_report" },
-                    Types(sent).OrderBy(t => t));
-                Assert.All(sent, t => Assert.Equal("Anna Smith", (string)t.Element("cashier")));
+                standIns.Append("pinAuthorization", "terminal", StandIns.BarTill, "user", StandIns.Carl);
+                standIns.WaitForTransactions(7);
+                Thread.Sleep(3000);
+                List<XElement> sent = standIns.WaitForTransactions(7);
+                Assert.Equal(new[] { "pos_cashier_registration", "pos_cashier_registration", "pos_exit_from_the_system", "pos_work_session_end", "pos_work_session_start",
+                    "pos_x_report", "pos_z_report" }, Types(sent).OrderBy(t => t));
+                Assert.Equal(new[] { StandIns.Carl }, sent.Select(t => (string)t.Element("cashier")).Where(c => c != "Anna Smith"));
+                Assert.False(((Socket)service.Field("m_socClient")).Connected);
             }
         }
 

@@ -48,7 +48,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// A port that nothing listens on, below 32768 as the service's Convert.ToInt16 needs.
+        /// A port that nothing listens on.
         /// </summary>
         public static int FreePort()
         {

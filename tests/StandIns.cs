@@ -18,6 +18,7 @@ namespace Tests
         public const string BarTill = "5b1e6c1a-0001-4c1f-9a0e-7d3b2f000001";
         public const string HallTill = "5b1e6c1a-0002-4c1f-9a0e-7d3b2f000002";
         public const string Anna = "7c2f8d2b-0001-4e2a-8b1f-6e4c3a000001";
+        public const string Carl = "7c2f8d2b-0003-4e2a-8b1f-6e4c3a000003";
         public const string Staff = "9d3a0e3c-0001-4f3b-9c2a-5f5d4b000001";
         public readonly string Data = Path.Combine(ServiceHost.Dir, "data.xml");
         public readonly int HttpPort = ServiceHost.FreePort();

@@ -364,11 +364,14 @@ namespace WindowsService {
             }
             catch (Exception ex) {
                 logger.error("*** No server Connected ****");
+                timeri.Start();
             }
         }
        
+        private static readonly object pollLock = new object();
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+                    if (!Monitor.TryEnter(pollLock)) { return; }
                     try
                     {
                         eventsList EventList = ReturnEventList();
@@ -392,6 +395,7 @@ namespace WindowsService {
                         
                         logger.error("timer_Elapsed error = " + ex.Message);
                     }
+                    finally { Monitor.Exit(pollLock); }
         }
        
         private void RegistrationEvent(@event item)
@@ -422,7 +426,7 @@ namespace WindowsService {
                         }
                     }
                     catch(Exception ex)
-                    { }                  
+                    { logger.error("RegistrationEvent error = " + ex.Message); }                  
                 }
             }
             catch (Exception ex)
@@ -785,7 +789,7 @@ namespace WindowsService {
                                 }
                             }   
                         }
-                        if (paymentcard != "") {
+                        if (!string.IsNullOrEmpty(paymentcard)) {
                             List<transaction> ls = new List<transaction>();
                             transaction tran = new transaction()
                             {
@@ -805,7 +809,7 @@ namespace WindowsService {
                             PostServer(xml, titem);
                             logger.info("xml Event = " + xml);
                         }
-                        if (paymentcash != "")
+                        if (!string.IsNullOrEmpty(paymentcash))
                         {
                             List<transaction> ls = new List<transaction>();
                             transaction tran = new transaction()
@@ -851,7 +855,7 @@ namespace WindowsService {
                                 changeSum = changeSum.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                             }                            
                         }
-                        if (changeSum != "") {
+                        if (!string.IsNullOrEmpty(changeSum)) {
                             List<transaction> ls = new List<transaction>();
                             transaction tran = new transaction()
                             {
@@ -1038,7 +1042,7 @@ namespace WindowsService {
                 m_socClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 string ipadress = titem.TServer;
                 string port = titem.TPort;
-                int ports = Convert.ToInt16(port, 10);
+                int ports = Convert.ToInt32(port, 10);
 
                 IPAddress ip = IPAddress.Parse(ipadress);
                 IPEndPoint ipe = new IPEndPoint(ip, ports);
@@ -1046,6 +1050,7 @@ namespace WindowsService {
                 Object objData = xml;
                 byte[] byData = System.Text.Encoding.ASCII.GetBytes(objData.ToString());
                 m_socClient.Send(byData);
+                m_socClient.Close();
             }
             else 
             {
@@ -1293,12 +1298,12 @@ namespace WindowsService {
         private static string GetWorkName(string id)
         {
            userItem ци = UserList.Find(d => d.id.ToLower() == id.ToLower());
-            return ци.name;
+            return ци == null ? id : ци.name;
         }
         private static string GetDiscName(string id)
         {
             discount_item ци = DiscountList.Find(d => d.id.ToLower() == id.ToLower());
-            return ци.shname;
+            return ци == null ? id : ци.shname;
         }
         private static DataRow ReturnRow(DataTable tables, XElement setup)
         {
