@@ -414,10 +414,10 @@ namespace WindowsService {
                                 {
                                     if (att.name == "terminal" && TerminalList != null)
                                     {
-                                        terminal_item title = TerminalList.Find(d => d.id.ToLower() == att.value);
-                                        if (title != null)
+                                        terminal_item terminal = TerminalList.Find(d => d.id.ToLower() == att.value);
+                                        if (terminal != null)
                                         {
-                                            SendEvent(title, t.name, item);
+                                            SendEvent(terminal, t.name, item);
                                         }
 
                                     }
@@ -520,19 +520,19 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }                          
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }
                         }
                         List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "pos_new_receipt_sell",
-                            operation_id = orderld,
+                            operation_id = orderId,
                             cashier = GetWorkName(usr),
                             date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                             time = DateTime.Now.ToString("HH:mm:ss"),
@@ -557,7 +557,7 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         string dishes = null;
                         string rowCount = null;
@@ -566,7 +566,7 @@ namespace WindowsService {
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value.Replace(".000000000", ""); }
                             if (att.name == "dishes") {
                                 dishes = att.value;
@@ -591,7 +591,7 @@ namespace WindowsService {
                             transaction Ftran = new transaction()
                             {
                                 event_type = "pos_new_receipt_sell",
-                                operation_id = orderld,
+                                operation_id = orderId,
                                 cashier = GetWorkName(usr),
                                 date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                                 time = DateTime.Now.ToString("HH:mm:ss"),
@@ -611,7 +611,7 @@ namespace WindowsService {
                         transaction tran = new transaction()
                         {
                             event_type = "pos_position_add",
-                            operation_id =orderld,
+                            operation_id =orderId,
                             cashier = GetWorkName(usr),
                             date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                             time = DateTime.Now.ToString("HH:mm:ss"),
@@ -637,7 +637,7 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         string dishes = null;
                         string rowCount = null;
@@ -645,7 +645,7 @@ namespace WindowsService {
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }
                             if (att.name == "dishes") { dishes = att.value; }
                             if (att.name == "rowCount") { rowCount = att.value.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator); }
@@ -655,7 +655,7 @@ namespace WindowsService {
                         transaction tran = new transaction()
                         {
                             event_type = "POSNG_POSITION_REMOVE",
-                            operation_id = orderld,
+                            operation_id = orderId,
                             cashier = GetWorkName(usr),
                             date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                             time = DateTime.Now.ToString("HH:mm:ss"),
@@ -681,14 +681,14 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         string discountTypeId = null;
                         string orderSumAfterDiscount = null;
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }
                             if (att.name == "discountTypeId") { discountTypeId = att.value; }
                             if (att.name == "orderSumAfterDiscount") { orderSumAfterDiscount = att.value.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);}                            
@@ -697,7 +697,7 @@ namespace WindowsService {
                         transaction tran = new transaction()
                         {
                             event_type = "pos_applying_discount_for_receipt",
-                            operation_id = orderld,
+                            operation_id = orderId,
                             cashier = GetWorkName(usr),
                             date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                             time = DateTime.Now.ToString("HH:mm:ss"),
@@ -723,13 +723,13 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         string orderSumAfterDiscount = null;
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }                            
                             if (att.name == "orderSumAfterDiscount") { orderSumAfterDiscount = att.value.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator); }
                         }                        
@@ -737,7 +737,7 @@ namespace WindowsService {
                         transaction tran = new transaction()
                         {
                             event_type = "pos_final_result",
-                            operation_id = orderld,
+                            operation_id = orderId,
                             cashier = GetWorkName(usr),
                             date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                             time = DateTime.Now.ToString("HH:mm:ss"),
@@ -764,14 +764,14 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         string paymentcash = null;
                         string paymentcard = null;
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }
                             if (att.name == "sumCash") { 
                                   paymentcash = att.value.Replace("0E-9", "");
@@ -794,7 +794,7 @@ namespace WindowsService {
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_credit_card_payment",
-                                operation_id = orderld,
+                                operation_id = orderId,
                                 cashier = GetWorkName(usr),
                                 date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                                 time = DateTime.Now.ToString("HH:mm:ss.ff"),
@@ -815,7 +815,7 @@ namespace WindowsService {
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_cash_payment",
-                                operation_id = orderld,
+                                operation_id = orderId,
                                 cashier = GetWorkName(usr),
                                 date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                                 time = DateTime.Now.ToString("HH:mm:ss"),
@@ -841,13 +841,13 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         string changeSum = null;
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }
                             if (att.name == "changeSum")
                             {
@@ -860,7 +860,7 @@ namespace WindowsService {
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_cash_change",
-                                operation_id = orderld,
+                                operation_id = orderId,
                                 cashier = GetWorkName(usr),
                                 date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                                 time = DateTime.Now.ToString("HH:mm:ss"),
@@ -886,14 +886,14 @@ namespace WindowsService {
                     try
                     {
                         string usr = null;
-                        string orderld = null;
+                        string orderId = null;
                         string orderNum = null;
                         string paymentcash = null;
                         string comment = null;
                         foreach (eventAttribute att in item.attribute)
                         {
                             if (att.name == "user") { usr = att.value; }
-                            if (att.name == "orderId") { orderld = att.value; }
+                            if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }
                             if (att.name == "comment") {comment = att.value;}                            
                         }
@@ -902,7 +902,7 @@ namespace WindowsService {
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_new_receipt_return",
-                                operation_id = orderld,
+                                operation_id = orderId,
                                 cashier = GetWorkName(usr),
                                 date = DateTime.Now.ToString("MM/dd/yyyy").Replace(".", "/"),
                                 time = DateTime.Now.ToString("HH:mm:ss.fff"),
@@ -1057,21 +1057,21 @@ namespace WindowsService {
                 logger.error("*** Trassir Connector No Lisence ****");
             }
         }       
-        private string SerializeObject(transaction events)
+        private string SerializeObject(transaction tran)
         {
             try
             {                
                 MemoryStream memoryStream = new MemoryStream();
                 XmlSerializer xs = new XmlSerializer(typeof(transaction));
-                Encoding unicode = System.Text.Encoding.GetEncoding("windows-1252");
-                XmlWriterSettings xtws = new XmlWriterSettings();
-                xtws.IndentChars = " ";
-                xtws.Encoding = unicode;
-                xtws.Indent = true;
+                Encoding encoding = System.Text.Encoding.GetEncoding("windows-1252");
+                XmlWriterSettings settings = new XmlWriterSettings();
+                settings.IndentChars = " ";
+                settings.Encoding = encoding;
+                settings.Indent = true;
 
-                using (XmlWriter xw = XmlWriter.Create(memoryStream, xtws))
+                using (XmlWriter xw = XmlWriter.Create(memoryStream, settings))
                 {
-                    xs.Serialize(xw, events);
+                    xs.Serialize(xw, tran);
                 }
 
                 string  strResult = Encoding.UTF8.GetString(memoryStream.ToArray());
@@ -1297,13 +1297,13 @@ namespace WindowsService {
         }
         private static string GetWorkName(string id)
         {
-           userItem ци = UserList.Find(d => d.id.ToLower() == id.ToLower());
-            return ци == null ? id : ци.name;
+           userItem user = UserList.Find(d => d.id.ToLower() == id.ToLower());
+            return user == null ? id : user.name;
         }
         private static string GetDiscName(string id)
         {
-            discount_item ци = DiscountList.Find(d => d.id.ToLower() == id.ToLower());
-            return ци == null ? id : ци.shname;
+            discount_item discount = DiscountList.Find(d => d.id.ToLower() == id.ToLower());
+            return discount == null ? id : discount.shname;
         }
         private static DataRow ReturnRow(DataTable tables, XElement setup)
         {
