@@ -1117,8 +1117,8 @@ namespace WindowsService {
                 table.Columns.Add("id", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "id" });                
                 table.Columns.Add("delete", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "delete" });
                 
-                string sqlexelstr = "select (CASE WHEN CAST([xml] AS xml ).value('(/r/friendlyName/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/friendlyName)[1]', 'nvarchar(255)') ELSE NULL END) AS name,type,id,  (CASE WHEN CAST([xml] AS xml ).value('(/r/deleted/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/deleted)[1]', 'nvarchar(255)') ELSE NULL END) AS [deleted2] FROM  [entity] where type ='Terminal' and [deleted]=0 ";
-                string url = "http://" + serviceHost + "/resto/service/maintance/sql.jsp?sql=" + sqlexelstr;
+                string sql = "select (CASE WHEN CAST([xml] AS xml ).value('(/r/friendlyName/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/friendlyName)[1]', 'nvarchar(255)') ELSE NULL END) AS name,type,id,  (CASE WHEN CAST([xml] AS xml ).value('(/r/deleted/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/deleted)[1]', 'nvarchar(255)') ELSE NULL END) AS [deleted2] FROM  [entity] where type ='Terminal' and [deleted]=0 ";
+                string url = "http://" + serviceHost + "/resto/service/maintance/sql.jsp?sql=" + sql;
                 CultureInfo cultureInfo = new CultureInfo("ru-RU");
                 System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
                 WebRequest request = WebRequest.Create(url);
@@ -1126,7 +1126,7 @@ namespace WindowsService {
                 request.Timeout = 1000000;
                 string Login = login;
                 string Password = passw;
-                string ss = Login + ":" + Password;
+                string loginPassword = Login + ":" + Password;
 
                 var credentials = new CredentialCache();
                 credentials.Add(
@@ -1135,22 +1135,22 @@ namespace WindowsService {
                   new NetworkCredential(Login, Password)
                 );
                 request.Credentials = credentials;
-                request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(ss)));
+                request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(loginPassword)));
                 WebResponse response = request.GetResponse();
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
                 response.Close();
-                XElement _XmlTypeItemGroup = XElement.Parse(responseText);
+                XElement result = XElement.Parse(responseText);
 
-                int col = _XmlTypeItemGroup.Descendants().Select(p => p).Count();
+                int col = result.Descendants().Select(p => p).Count();
                 for (int i = 0; i < col; i++)
                 {
                     if (stertrow == 0)
                     {
-                        XElement Row = _XmlTypeItemGroup.Descendants().Select(p => p).ElementAt(i);
+                        XElement rowElement = result.Descendants().Select(p => p).ElementAt(i);
 
-                        table.Rows.Add(ReturnRow(table, Row));
+                        table.Rows.Add(ReturnRow(table, rowElement));
                         stertrow++;
                     }
                     else
@@ -1177,8 +1177,8 @@ namespace WindowsService {
                 table.Columns.Add("type", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "type" });
                 table.Columns.Add("id", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "id" });                
                 table.Columns.Add("delete", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "delete" });
-                string sqlexelstr = "select (CASE WHEN CAST([xml] AS xml ).value('(/r/name/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/name)[1]', 'nvarchar(255)') ELSE NULL END) AS name,type,id,  (CASE WHEN CAST([xml] AS xml ).value('(/r/deleted/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/deleted)[1]', 'nvarchar(255)') ELSE NULL END) AS [deleted] FROM  [entity] where type ='User'";
-                string url = "http://" + serviceHost + "/resto/service/maintance/sql.jsp?sql=" + sqlexelstr;
+                string sql = "select (CASE WHEN CAST([xml] AS xml ).value('(/r/name/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/name)[1]', 'nvarchar(255)') ELSE NULL END) AS name,type,id,  (CASE WHEN CAST([xml] AS xml ).value('(/r/deleted/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/deleted)[1]', 'nvarchar(255)') ELSE NULL END) AS [deleted] FROM  [entity] where type ='User'";
+                string url = "http://" + serviceHost + "/resto/service/maintance/sql.jsp?sql=" + sql;
                 CultureInfo cultureInfo = new CultureInfo("ru-RU");
                 System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
                 WebRequest request = WebRequest.Create(url);
@@ -1186,7 +1186,7 @@ namespace WindowsService {
                 request.Timeout = 1000000;
                 string Login = login;
                 string Password = passw;
-                string ss = Login + ":" + Password;
+                string loginPassword = Login + ":" + Password;
 
                 var credentials = new CredentialCache();
                 credentials.Add(
@@ -1195,22 +1195,22 @@ namespace WindowsService {
                   new NetworkCredential(Login, Password)
                 );
                 request.Credentials = credentials;
-                request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(ss)));
+                request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(loginPassword)));
                 WebResponse response = request.GetResponse();
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
                 response.Close();
-                XElement _XmlTypeItemGroup = XElement.Parse(responseText);
+                XElement result = XElement.Parse(responseText);
 
-                int col = _XmlTypeItemGroup.Descendants().Select(p => p).Count();
+                int col = result.Descendants().Select(p => p).Count();
                 for (int i = 0; i < col; i++)
                 {
                     if (stertrow == 0)
                     {
-                        XElement Row = _XmlTypeItemGroup.Descendants().Select(p => p).ElementAt(i);
+                        XElement rowElement = result.Descendants().Select(p => p).ElementAt(i);
 
-                        table.Rows.Add(ReturnRow(table, Row));
+                        table.Rows.Add(ReturnRow(table, rowElement));
                         stertrow++;
                     }
                     else
@@ -1238,11 +1238,11 @@ namespace WindowsService {
                 _listColumn = new List<columnItemQ>();
                 DataTable table = new DataTable();
                 table.Columns.Add("name", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "name" });
-                table.Columns.Add("type", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "shname" });
-                table.Columns.Add("delete", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "percents" });
+                table.Columns.Add("shname", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "shname" });
+                table.Columns.Add("percents", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "percents" });
                 table.Columns.Add("id", typeof(string)); _listColumn.Add(new columnItemQ { Datatype = "string", runame = "id" });
-                string sqlexelstr = "select (CASE WHEN CAST([xml] AS xml ).value('(/r/name/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/name)[1]', 'nvarchar(255)') ELSE NULL END) AS name,(CASE WHEN CAST([xml] AS xml ).value('(/r/shortName/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/shortName)[1]', 'nvarchar(255)') ELSE NULL END) AS shname,(CASE WHEN CAST([xml] AS xml ).value('(/r/percent/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/percent)[1]', 'nvarchar(255)') ELSE NULL END) AS percents,id FROM  [entity] where type ='DiscountCardType'";
-                string url = "http://" + serviceHost + "/resto/service/maintance/sql.jsp?sql=" + sqlexelstr;
+                string sql = "select (CASE WHEN CAST([xml] AS xml ).value('(/r/name/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/name)[1]', 'nvarchar(255)') ELSE NULL END) AS name,(CASE WHEN CAST([xml] AS xml ).value('(/r/shortName/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/shortName)[1]', 'nvarchar(255)') ELSE NULL END) AS shname,(CASE WHEN CAST([xml] AS xml ).value('(/r/percent/@null)[1]', 'varchar(1)') IS NULL THEN CAST([xml] AS xml ).value('(/r/percent)[1]', 'nvarchar(255)') ELSE NULL END) AS percents,id FROM  [entity] where type ='DiscountCardType'";
+                string url = "http://" + serviceHost + "/resto/service/maintance/sql.jsp?sql=" + sql;
                 CultureInfo cultureInfo = new CultureInfo("ru-RU");
                 System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
                 WebRequest request = WebRequest.Create(url);
@@ -1250,7 +1250,7 @@ namespace WindowsService {
                 request.Timeout = 1000000;
                 string Login = login;
                 string Password = passw;
-                string ss = Login + ":" + Password;
+                string loginPassword = Login + ":" + Password;
 
                 var credentials = new CredentialCache();
                 credentials.Add(
@@ -1259,22 +1259,22 @@ namespace WindowsService {
                   new NetworkCredential(Login, Password)
                 );
                 request.Credentials = credentials;
-                request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(ss)));
+                request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(loginPassword)));
                 WebResponse response = request.GetResponse();
                 Stream newStream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(newStream, Encoding.UTF8);
                 string responseText = sr.ReadToEnd();
                 response.Close();
-                XElement _XmlTypeItemGroup = XElement.Parse(responseText);
+                XElement result = XElement.Parse(responseText);
 
-                int col = _XmlTypeItemGroup.Descendants().Select(p => p).Count();
+                int col = result.Descendants().Select(p => p).Count();
                 for (int i = 0; i < col; i++)
                 {
                     if (stertrow == 0)
                     {
-                        XElement Row = _XmlTypeItemGroup.Descendants().Select(p => p).ElementAt(i);
+                        XElement rowElement = result.Descendants().Select(p => p).ElementAt(i);
 
-                        table.Rows.Add(ReturnRow(table, Row));
+                        table.Rows.Add(ReturnRow(table, rowElement));
                         stertrow++;
                     }
                     else
@@ -1305,53 +1305,53 @@ namespace WindowsService {
             discount_item discount = DiscountList.Find(d => d.id.ToLower() == id.ToLower());
             return discount == null ? id : discount.shname;
         }
-        private static DataRow ReturnRow(DataTable tables, XElement setup)
+        private static DataRow ReturnRow(DataTable table, XElement rowElement)
         {
             try
             {
-                row = tables.NewRow();
+                row = table.NewRow();
                 CultureInfo cultureInfo = new CultureInfo("ru-RU");
                 System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
-                string MD = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-                for (int i = 0; i < tables.Columns.Count; i++)
+                string decimalSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+                for (int i = 0; i < table.Columns.Count; i++)
                 {
                     string _sysname = _listColumn[i].runame;
                     string Datatype = _listColumn[i].Datatype;
-                    XElement _XmlTypeItemGroup = setup.Descendants().Select(p => p).ElementAt(i);
+                    XElement cell = rowElement.Descendants().Select(p => p).ElementAt(i);
                     if (Datatype == "string")
                     {
-                        if (_XmlTypeItemGroup.Value == null || _XmlTypeItemGroup.Value == "")
+                        if (cell.Value == null || cell.Value == "")
                         {
                             row[i] = "";
                         }
-                        else { row[i] = Convert.ToString(_XmlTypeItemGroup.Value); }
+                        else { row[i] = Convert.ToString(cell.Value); }
                     }
-                    if (Datatype == "DateTime") { row[i] = Convert.ToDateTime(_XmlTypeItemGroup.Value); }
+                    if (Datatype == "DateTime") { row[i] = Convert.ToDateTime(cell.Value); }
                     if (Datatype == "decimal")
                     {
                         try
                         {
-                            if (_XmlTypeItemGroup.Value == null || _XmlTypeItemGroup.Value == "" || _XmlTypeItemGroup.Value == " ") { row[i] = 0; }
+                            if (cell.Value == null || cell.Value == "" || cell.Value == " ") { row[i] = 0; }
                             else
                             {
-                                string ers = Convert.ToString(_XmlTypeItemGroup.Value);
-                                ers = ers.Replace(".", MD);
-                                int pos = ers.IndexOf("%");
-                                if (pos == 0 || pos > 0) { ers = ers.Replace("%", ""); }
-                                row[i] = Convert.ToDecimal(ers);
+                                string text = Convert.ToString(cell.Value);
+                                text = text.Replace(".", decimalSeparator);
+                                int pos = text.IndexOf("%");
+                                if (pos == 0 || pos > 0) { text = text.Replace("%", ""); }
+                                row[i] = Convert.ToDecimal(text);
                             }
                         }
                         catch (Exception) { row[i] = 0; }
                     }
                     if (Datatype == "int")
                     {
-                        if (_XmlTypeItemGroup.Value == null || _XmlTypeItemGroup.Value == "") { row[i] = 0; }
+                        if (cell.Value == null || cell.Value == "") { row[i] = 0; }
                         else
                         {
-                            string ff = Convert.ToString(_XmlTypeItemGroup.Value);
-                            int pos = ff.IndexOf("%");
-                            if (pos == 0 || pos > 0) { ff = ff.Replace("%", ""); }
-                            row[i] = Convert.ToInt32(ff);
+                            string text = Convert.ToString(cell.Value);
+                            int pos = text.IndexOf("%");
+                            if (pos == 0 || pos > 0) { text = text.Replace("%", ""); }
+                            row[i] = Convert.ToInt32(text);
                         }
                      }
                 }
