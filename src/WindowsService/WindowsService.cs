@@ -293,7 +293,7 @@ namespace WindowsService {
         {
             try
             {
-                List<terminal_item> lisTermirmal = new List<terminal_item>();
+                List<terminal_item> terminals = new List<terminal_item>();
                 string path = Assembly.GetExecutingAssembly().Location;
                 FileInfo info = new FileInfo(path);
                 string location = info.DirectoryName + @"\" + "Settings.xml";
@@ -301,12 +301,12 @@ namespace WindowsService {
                 XmlSerializer serializer = new XmlSerializer(typeof(List<terminal_item>));
                 using (FileStream stream = File.OpenRead(location))
                 {
-                    lisTermirmal = serializer.Deserialize(stream) as List<terminal_item>;
+                    terminals = serializer.Deserialize(stream) as List<terminal_item>;
                 }
-                if (TerminalList == null) { TerminalList = new List<terminal_item>(); TerminalList = lisTermirmal; logger.info("*************** Init Terminal ************************* "); return TerminalList; }
+                if (TerminalList == null) { TerminalList = new List<terminal_item>(); TerminalList = terminals; logger.info("*************** Init Terminal ************************* "); return TerminalList; }
                 else
                 {
-                    foreach (terminal_item mi in lisTermirmal)
+                    foreach (terminal_item mi in terminals)
                     {
                         terminal_item ua = TerminalList.Find(d => d.id.ToLower() == mi.id.ToLower());
                         if (ua != null)
@@ -1479,25 +1479,25 @@ namespace WindowsService {
             string location = info.DirectoryName + @"\" + "iikoHost.xml";
             try
             {
-                iikohost ti = new iikohost();
+                iikohost host = new iikohost();
                 try
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(iikohost));
                     using (FileStream stream = File.OpenRead(location))
                     {
-                        ti = serializer.Deserialize(stream) as iikohost;
+                        host = serializer.Deserialize(stream) as iikohost;
                     }
                 }
                 catch (Exception ex)
                 { }
-                if (ti == null) ti = new iikohost();
-                ti.serviceHost = "127.0.0.1:8080";
-                ti.login = "admin";
-                ti.passw = "resto#test";
+                if (host == null) host = new iikohost();
+                host.serviceHost = "127.0.0.1:8080";
+                host.login = "admin";
+                host.passw = "resto#test";
                   XmlSerializer serializer1 = new XmlSerializer(typeof(iikohost));
                   using (FileStream stream = File.Create(location))
                   {
-                      serializer1.Serialize(stream, ti);
+                      serializer1.Serialize(stream, host);
                       stream.Close();
                    }               
                     
@@ -1511,7 +1511,7 @@ namespace WindowsService {
         {
             try
             {
-                iikohost list = new iikohost();
+                iikohost host = new iikohost();
                 string path = Assembly.GetExecutingAssembly().Location;
                 FileInfo info = new FileInfo(path);
                 string location = info.DirectoryName + @"\" + "iikoHost.xml";
@@ -1519,10 +1519,10 @@ namespace WindowsService {
                     XmlSerializer serializer = new XmlSerializer(typeof(iikohost));
                     using (FileStream stream = File.OpenRead(location))
                     {
-                        list = serializer.Deserialize(stream) as iikohost;
+                        host = serializer.Deserialize(stream) as iikohost;
                     }
                 
-                return list;
+                return host;
             }
             catch (Exception ex)
             {
