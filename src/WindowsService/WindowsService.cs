@@ -264,7 +264,7 @@ namespace WindowsService {
                         list = serializer.Deserialize(stream) as List<terminal_item>;
                     }
                 }
-                catch (FileNotFoundException ex)
+                catch (FileNotFoundException)
                 { }
                 if (list == null) list = new List<terminal_item>();
                 terminal_item ti = new terminal_item();
@@ -293,17 +293,16 @@ namespace WindowsService {
         {
             try
             {
-                List<terminal_item> terminals = new List<terminal_item>();
+                List<terminal_item> terminals;
                 string path = Assembly.GetExecutingAssembly().Location;
                 FileInfo info = new FileInfo(path);
                 string location = info.DirectoryName + @"\" + "Settings.xml";
-                List<terminal_item> list = new List<terminal_item>();
                 XmlSerializer serializer = new XmlSerializer(typeof(List<terminal_item>));
                 using (FileStream stream = File.OpenRead(location))
                 {
                     terminals = serializer.Deserialize(stream) as List<terminal_item>;
                 }
-                if (TerminalList == null) { TerminalList = new List<terminal_item>(); TerminalList = terminals; logger.info("*************** Init Terminal ************************* "); return TerminalList; }
+                if (TerminalList == null) { TerminalList = terminals; logger.info("*************** Init Terminal ************************* "); return TerminalList; }
                 else
                 {
                     foreach (terminal_item mi in terminals)
@@ -362,7 +361,7 @@ namespace WindowsService {
                 }
                 
             }
-            catch (Exception ex) {
+            catch (Exception) {
                 logger.error("*** No server Connected ****");
                 timeri.Start();
             }
@@ -443,7 +442,6 @@ namespace WindowsService {
                     {
                         if (att.name == "user") { usr = att.value; }                       
                     }
-                    List<transaction> ls = new List<transaction>();
                      transaction tran = new transaction()
                         {
                             event_type = "pos_work_session_start",
@@ -469,7 +467,6 @@ namespace WindowsService {
                     {
                         if (att.name == "user") { usr = att.value; }
                     }
-                    List<transaction> ls = new List<transaction>();
                     transaction tran = new transaction()
                     {
                         event_type = "pos_cashier_registration",
@@ -495,7 +492,6 @@ namespace WindowsService {
                     {
                         if (att.name == "user") { usr = att.value; }
                     }
-                    List<transaction> ls = new List<transaction>();
                     transaction tran = new transaction()
                     {
                         event_type = "pos_exit_from_the_system",
@@ -528,7 +524,6 @@ namespace WindowsService {
                             if (att.name == "orderId") { orderId = att.value; }
                             if (att.name == "orderNum") { orderNum = att.value; }
                         }
-                        List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "pos_new_receipt_sell",
@@ -587,7 +582,6 @@ namespace WindowsService {
                         }
                         if (titem.fastfood == true && sum == orderSumAfterDiscount && !titem.flag)
                         {
-                            List<transaction> Fls = new List<transaction>();
                             transaction Ftran = new transaction()
                             {
                                 event_type = "pos_new_receipt_sell",
@@ -607,7 +601,6 @@ namespace WindowsService {
                             titem.flag = true;
                             logger.info("xml Event = " + Fxml);
                         }
-                        List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "pos_position_add",
@@ -651,7 +644,6 @@ namespace WindowsService {
                             if (att.name == "rowCount") { rowCount = att.value.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator); }
                             if (att.name == "sum") { sum = att.value.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator); }
                         }
-                        List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "POSNG_POSITION_REMOVE",
@@ -693,7 +685,6 @@ namespace WindowsService {
                             if (att.name == "discountTypeId") { discountTypeId = att.value; }
                             if (att.name == "orderSumAfterDiscount") { orderSumAfterDiscount = att.value.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);}                            
                         }                      
-                        List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "pos_applying_discount_for_receipt",
@@ -733,7 +724,6 @@ namespace WindowsService {
                             if (att.name == "orderNum") { orderNum = att.value; }                            
                             if (att.name == "orderSumAfterDiscount") { orderSumAfterDiscount = att.value.Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator); }
                         }                        
-                        List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "pos_final_result",
@@ -790,7 +780,6 @@ namespace WindowsService {
                             }   
                         }
                         if (!string.IsNullOrEmpty(paymentcard)) {
-                            List<transaction> ls = new List<transaction>();
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_credit_card_payment",
@@ -811,7 +800,6 @@ namespace WindowsService {
                         }
                         if (!string.IsNullOrEmpty(paymentcash))
                         {
-                            List<transaction> ls = new List<transaction>();
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_cash_payment",
@@ -856,7 +844,6 @@ namespace WindowsService {
                             }                            
                         }
                         if (!string.IsNullOrEmpty(changeSum)) {
-                            List<transaction> ls = new List<transaction>();
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_cash_change",
@@ -898,7 +885,6 @@ namespace WindowsService {
                             if (att.name == "comment") {comment = att.value;}                            
                         }
                         if (paymentcash != "") { 
-                            List<transaction> ls = new List<transaction>();
                             transaction tran = new transaction()
                             {
                                 event_type = "pos_new_receipt_return",
@@ -935,7 +921,6 @@ namespace WindowsService {
                             if (att.name == "user") { usr = att.value; }
                             if (att.name == "session") { sessionId = att.value; }
                         }
-                        List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "pos_x_report",
@@ -971,7 +956,6 @@ namespace WindowsService {
                             if (att.name == "user") { usr = att.value; }
                             if (att.name == "session") { sessionId = att.value; }
                         }
-                        List<transaction> ls = new List<transaction>();
                         transaction tran = new transaction()
                         {
                             event_type = "pos_z_report",
@@ -1006,7 +990,6 @@ namespace WindowsService {
                         if (att.name == "comment") { comment = att.value; }
                         if (att.name == "salesCash") { salesCash = att.value; }
                     }
-                    List<transaction> ls = new List<transaction>();
                     transaction tran = new transaction()
                     {
                         event_type = "pos_work_session_end",
@@ -1047,8 +1030,7 @@ namespace WindowsService {
                 IPAddress ip = IPAddress.Parse(ipadress);
                 IPEndPoint ipe = new IPEndPoint(ip, ports);
                 m_socClient.Connect(ipe);
-                Object objData = xml;
-                byte[] byData = System.Text.Encoding.ASCII.GetBytes(objData.ToString());
+                byte[] byData = System.Text.Encoding.ASCII.GetBytes(xml);
                 m_socClient.Send(byData);
                 m_socClient.Close();
             }
@@ -1074,9 +1056,7 @@ namespace WindowsService {
                     xs.Serialize(xw, tran);
                 }
 
-                string  strResult = Encoding.UTF8.GetString(memoryStream.ToArray());
-
-                return strResult;
+                return Encoding.UTF8.GetString(memoryStream.ToArray());
             }
             catch (Exception ex)
             {
@@ -1124,15 +1104,13 @@ namespace WindowsService {
                 WebRequest request = WebRequest.Create(url);
                 request.Headers.Add("Accept-Language", cultureInfo.Name);
                 request.Timeout = 1000000;
-                string Login = login;
-                string Password = passw;
-                string loginPassword = Login + ":" + Password;
+                string loginPassword = login + ":" + passw;
 
                 var credentials = new CredentialCache();
                 credentials.Add(
                   new Uri(url),
                   "Basic",
-                  new NetworkCredential(Login, Password)
+                  new NetworkCredential(login, passw)
                 );
                 request.Credentials = credentials;
                 request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(loginPassword)));
@@ -1184,15 +1162,13 @@ namespace WindowsService {
                 WebRequest request = WebRequest.Create(url);
                 request.Headers.Add("Accept-Language", cultureInfo.Name);
                 request.Timeout = 1000000;
-                string Login = login;
-                string Password = passw;
-                string loginPassword = Login + ":" + Password;
+                string loginPassword = login + ":" + passw;
 
                 var credentials = new CredentialCache();
                 credentials.Add(
                   new Uri(url),
                   "Basic",
-                  new NetworkCredential(Login, Password)
+                  new NetworkCredential(login, passw)
                 );
                 request.Credentials = credentials;
                 request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(loginPassword)));
@@ -1248,15 +1224,13 @@ namespace WindowsService {
                 WebRequest request = WebRequest.Create(url);
                 request.Headers.Add("Accept-Language", cultureInfo.Name);
                 request.Timeout = 1000000;
-                string Login = login;
-                string Password = passw;
-                string loginPassword = Login + ":" + Password;
+                string loginPassword = login + ":" + passw;
 
                 var credentials = new CredentialCache();
                 credentials.Add(
                   new Uri(url),
                   "Basic",
-                  new NetworkCredential(Login, Password)
+                  new NetworkCredential(login, passw)
                 );
                 request.Credentials = credentials;
                 request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(loginPassword)));
@@ -1315,7 +1289,6 @@ namespace WindowsService {
                 string decimalSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
                 for (int i = 0; i < table.Columns.Count; i++)
                 {
-                    string _sysname = _listColumn[i].runame;
                     string Datatype = _listColumn[i].Datatype;
                     XElement cell = rowElement.Descendants().Select(p => p).ElementAt(i);
                     if (Datatype == "string")
@@ -1367,8 +1340,7 @@ namespace WindowsService {
                 ASCIIEncoding asciiEncoding = new ASCIIEncoding();
                 byte[] byteSourceText = asciiEncoding.GetBytes(str);
                 SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
-                string strHashData = BitConverter.ToString(sha1.ComputeHash(byteSourceText)).Replace("-", "");
-                return strHashData;
+                return BitConverter.ToString(sha1.ComputeHash(byteSourceText)).Replace("-", "");
             }
             catch (Exception ex)
             {
@@ -1380,8 +1352,7 @@ namespace WindowsService {
         {
             try
             {
-                groupsList list = GetList(serviceHost);
-                return list;
+                return GetList(serviceHost);
             }
             catch (WebException ex)
             {
@@ -1434,8 +1405,7 @@ namespace WindowsService {
                 response.Close();
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(eventsList));
                 TextReader textReader = new StringReader(responseText);
-                eventsList list = (eventsList)xmlSerializer.Deserialize(textReader);
-                return list;
+                return (eventsList)xmlSerializer.Deserialize(textReader);
 
             }
             catch (Exception ex)
@@ -1488,7 +1458,7 @@ namespace WindowsService {
                         host = serializer.Deserialize(stream) as iikohost;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 { }
                 if (host == null) host = new iikohost();
                 host.serviceHost = "127.0.0.1:8080";
@@ -1511,7 +1481,7 @@ namespace WindowsService {
         {
             try
             {
-                iikohost host = new iikohost();
+                iikohost host;
                 string path = Assembly.GetExecutingAssembly().Location;
                 FileInfo info = new FileInfo(path);
                 string location = info.DirectoryName + @"\" + "iikoHost.xml";
@@ -1524,7 +1494,7 @@ namespace WindowsService {
                 
                 return host;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
