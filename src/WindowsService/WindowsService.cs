@@ -1121,12 +1121,12 @@ namespace WindowsService {
                 response.Close();
                 XElement result = XElement.Parse(responseText);
 
-                int col = result.Descendants().Select(p => p).Count();
+                int col = result.Descendants().Count();
                 for (int i = 0; i < col; i++)
                 {
                     if (stertrow == 0)
                     {
-                        XElement rowElement = result.Descendants().Select(p => p).ElementAt(i);
+                        XElement rowElement = result.Descendants().ElementAt(i);
 
                         table.Rows.Add(ReturnRow(table, rowElement));
                         stertrow++;
@@ -1179,12 +1179,12 @@ namespace WindowsService {
                 response.Close();
                 XElement result = XElement.Parse(responseText);
 
-                int col = result.Descendants().Select(p => p).Count();
+                int col = result.Descendants().Count();
                 for (int i = 0; i < col; i++)
                 {
                     if (stertrow == 0)
                     {
-                        XElement rowElement = result.Descendants().Select(p => p).ElementAt(i);
+                        XElement rowElement = result.Descendants().ElementAt(i);
 
                         table.Rows.Add(ReturnRow(table, rowElement));
                         stertrow++;
@@ -1241,12 +1241,12 @@ namespace WindowsService {
                 response.Close();
                 XElement result = XElement.Parse(responseText);
 
-                int col = result.Descendants().Select(p => p).Count();
+                int col = result.Descendants().Count();
                 for (int i = 0; i < col; i++)
                 {
                     if (stertrow == 0)
                     {
-                        XElement rowElement = result.Descendants().Select(p => p).ElementAt(i);
+                        XElement rowElement = result.Descendants().ElementAt(i);
 
                         table.Rows.Add(ReturnRow(table, rowElement));
                         stertrow++;
@@ -1290,14 +1290,14 @@ namespace WindowsService {
                 for (int i = 0; i < table.Columns.Count; i++)
                 {
                     string Datatype = _listColumn[i].Datatype;
-                    XElement cell = rowElement.Descendants().Select(p => p).ElementAt(i);
+                    XElement cell = rowElement.Descendants().ElementAt(i);
                     if (Datatype == "string")
                     {
                         if (cell.Value == null || cell.Value == "")
                         {
                             row[i] = "";
                         }
-                        else { row[i] = Convert.ToString(cell.Value); }
+                        else { row[i] = cell.Value; }
                     }
                     if (Datatype == "DateTime") { row[i] = Convert.ToDateTime(cell.Value); }
                     if (Datatype == "decimal")
@@ -1307,7 +1307,7 @@ namespace WindowsService {
                             if (cell.Value == null || cell.Value == "" || cell.Value == " ") { row[i] = 0; }
                             else
                             {
-                                string text = Convert.ToString(cell.Value);
+                                string text = cell.Value;
                                 text = text.Replace(".", decimalSeparator);
                                 int pos = text.IndexOf("%");
                                 if (pos == 0 || pos > 0) { text = text.Replace("%", ""); }
@@ -1321,7 +1321,7 @@ namespace WindowsService {
                         if (cell.Value == null || cell.Value == "") { row[i] = 0; }
                         else
                         {
-                            string text = Convert.ToString(cell.Value);
+                            string text = cell.Value;
                             int pos = text.IndexOf("%");
                             if (pos == 0 || pos > 0) { text = text.Replace("%", ""); }
                             row[i] = Convert.ToInt32(text);
