@@ -1199,7 +1199,7 @@ namespace WindowsService {
                 UserList = new List<userItem>();
                 foreach (DataRow dr in table.Rows)
                 {
-                    if (Convert.ToString(dr[3]) == "false") { UserList.Add(new userItem { name = Convert.ToString(dr[0]), id = Convert.ToString(dr[2]) }); }
+                    if (Convert.ToString(dr["delete"]) == "false") { UserList.Add(new userItem { name = Convert.ToString(dr["name"]), id = Convert.ToString(dr["id"]) }); }
                 }
             }
             catch (Exception ex)
@@ -1261,7 +1261,7 @@ namespace WindowsService {
                 DiscountList = new List<discount_item>();
                 foreach (DataRow dr in table.Rows)
                 {
-                    DiscountList.Add(new discount_item { name = Convert.ToString(dr[0]), shname = Convert.ToString(dr[1]), percent = Convert.ToString(dr[2]), id = Convert.ToString(dr[3]) }); 
+                    DiscountList.Add(new discount_item { name = Convert.ToString(dr["name"]), shname = Convert.ToString(dr["shname"]), percent = Convert.ToString(dr["percents"]), id = Convert.ToString(dr["id"]) }); 
                 }
             }
             catch (Exception ex)
